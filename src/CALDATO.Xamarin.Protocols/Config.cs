@@ -15,7 +15,7 @@ namespace CALDATO.Xamarin.Protocols.Services
     public static Dictionary<string, ConfigInstance> ConfigInstances { get; private set; } = new Dictionary<string, ConfigInstance>();
     public static string DefaultConfigName { get; private set; } = string.Empty;
     public static string DefaultScannerName { get; private set; } = "Device Default";
-    public static AuthTracker AuthTracker { get; private set; } = null;
+    public static AuthTracker AuthTracker { get; set; } = null;
 
     private static ConfigInstance _current = null;
     public static Action<ConfigChangeType> OnChange { get; set; } = null;
@@ -58,7 +58,7 @@ namespace CALDATO.Xamarin.Protocols.Services
 
     public static async Task InitCurrent()
     {
-      await Current.QueryMembersAsync();
+      await Current.QueryMembersAsync(null);
     }
 
     public static PartitionInfo Partition 

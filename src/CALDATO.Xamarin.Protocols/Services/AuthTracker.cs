@@ -104,6 +104,16 @@ namespace CALDATO.Xamarin.Protocols.Services
       return IsAuthenticated;
     }
 
+    /// <summary>
+    /// Makes sure this tracker is the one the Config holds, and lets the app know.
+    /// </summary>
+    public void AssureSaved(string savedBy)
+    {
+      Config.AuthTracker = this;
+      Console.WriteLine("AuthTracker saved by " + savedBy);
+      Config.OnChange?.Invoke(ConfigChangeType.Authentication);
+    }
+
     public void LogoutUser()
     {
       LastAuthenticated = default;

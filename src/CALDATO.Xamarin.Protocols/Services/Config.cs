@@ -40,7 +40,9 @@ namespace CALDATO.Xamarin.Protocols.Services
         LocationServices,
         ClockAccuracy,
         Configured,
-        Canceled
+        Canceled,
+        Unauthenticated,
+        Unregistered
     }
 
     public enum ConfigChangeType
@@ -65,15 +67,10 @@ namespace CALDATO.Xamarin.Protocols.Services
     {
         Cancel,
         Success,
-        UseNew
+        UseNew,
+        Failure
     }
     
-    public class EvidenceSetAsOf
-    {
-        public EvidenceSet EvidenceSet { get; set; }
-        public DateTime QueryTime { get; set; }
-    }
-
     public interface IEvidenceSetCache
     {
         Task<EvidenceSetAsOf> GetEvidenceSetAsync(string evidenceSetId, DateTime queryTime);

@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 using CALDATO.Xamarin.Common.Utils;
 using CALDATO.Xamarin.Protocols.Model.ValueTypes;
 
+[assembly: Xamarin.Forms.Dependency(typeof(CALDATO.Xamarin.Protocols.Services.EvidenceSetCache))]
+
 namespace CALDATO.Xamarin.Protocols.Services
 {
     public class EvidenceSetCache : IEvidenceSetCache

@@ -55,7 +55,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
                         // configuring and we need to catch ourselves and we need to report the
                         // environment the user was on when they fetched the QR code and then what
                         // the current environment is when the user scanned the QR code.
-                        var configInstance = CALDATO.Xamarin.Protocols.Config.GetConfigInstanceFromUrl(configUrl);
+                        var configInstance = CALDATO.Xamarin.Protocols.Services.Config.GetConfigInstanceFromUrl(configUrl);
 
                         if (configInstance == null) {
 
@@ -68,11 +68,11 @@ namespace CALDATO.Xamarin.Protocols.Services {
                                 $"Ok"
                             );
                             Config.Current.ClearUrls();
-                            await Config.Flow.ConfigureAsync(CALDATO.Xamarin.Protocols.ConfigFlowState.SelectEnvironment);
-                            CALDATO.Xamarin.Protocols.Config.OnChange(CALDATO.Xamarin.Protocols.ConfigChangeType.Instance);
+                            await Config.Flow.ConfigureAsync(CALDATO.Xamarin.Protocols.Services.ConfigFlowState.SelectEnvironment);
+                            CALDATO.Xamarin.Protocols.Services.Config.OnChange(CALDATO.Xamarin.Protocols.Services.ConfigChangeType.Instance);
 
                         }
-                        else if (CALDATO.Xamarin.Protocols.Config.Current.ConfigUrl == configInstance.ConfigUrl) {
+                        else if (CALDATO.Xamarin.Protocols.Services.Config.Current.ConfigUrl == configInstance.ConfigUrl) {
                             await global::Xamarin.Essentials.MainThread.InvokeOnMainThreadAsync(async () => {
                                 await hapticFeedback.ScanSuccessFeedbackAsync();
 
@@ -97,7 +97,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 
                                 $"An attempt was made to log in to the " + configInstance.InstanceName + " site using a " +
 
-                                CALDATO.Xamarin.Protocols.Config.Current.InstanceName + " configuration.  Either use the " +
+                                CALDATO.Xamarin.Protocols.Services.Config.Current.InstanceName + " configuration.  Either use the " +
                                 $"correct site or update your configuration.  " +
                                 $"Do you want to try again?",
 
@@ -128,8 +128,8 @@ namespace CALDATO.Xamarin.Protocols.Services {
                         $"Ok"
                     );
                     Config.Current.ClearUrls();
-                    await Config.Flow.ConfigureAsync(CALDATO.Xamarin.Protocols.ConfigFlowState.SelectEnvironment);
-                    CALDATO.Xamarin.Protocols.Config.OnChange(CALDATO.Xamarin.Protocols.ConfigChangeType.Instance);
+                    await Config.Flow.ConfigureAsync(CALDATO.Xamarin.Protocols.Services.ConfigFlowState.SelectEnvironment);
+                    CALDATO.Xamarin.Protocols.Services.Config.OnChange(CALDATO.Xamarin.Protocols.Services.ConfigChangeType.Instance);
 
                 } catch (System.Exception ex) {
                     

@@ -101,8 +101,8 @@ namespace CALDATO.Xamarin.Protocols.Services {
                         $"Ok"
                     );
                     Config.Current.ClearUrls();
-                    await Config.Flow.ConfigureAsync(CALDATO.Xamarin.Protocols.ConfigFlowState.SelectEnvironment);
-                    CALDATO.Xamarin.Protocols.Config.OnChange(CALDATO.Xamarin.Protocols.ConfigChangeType.Instance);
+                    await Config.Flow.ConfigureAsync(CALDATO.Xamarin.Protocols.Services.ConfigFlowState.SelectEnvironment);
+                    CALDATO.Xamarin.Protocols.Services.Config.OnChange(CALDATO.Xamarin.Protocols.Services.ConfigChangeType.Instance);
 
                 } catch (System.Exception ex) {
 
@@ -134,10 +134,10 @@ namespace CALDATO.Xamarin.Protocols.Services {
 
             var vars = new {
                 nonce,
-                accountEntityKey = CALDATO.Xamarin.Protocols.Config.Current.Partition.LegalEntity.Key
+                accountEntityKey = CALDATO.Xamarin.Protocols.Services.Config.Current.Partition.LegalEntity.Key
             };
 
-            var response = await CALDATO.Xamarin.Protocols.Config.Current.SendMutationAsync<dynamic>(
+            var response = await CALDATO.Xamarin.Protocols.Services.Config.Current.SendMutationAsync<dynamic>(
                 Config.Current.WebPurchaseUrl, Jwt.Standard, mutation, vars
             );
 
@@ -153,7 +153,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 
                     var partitionId = errorMsg.Tail(" is not a valid accounting entity in partition ").Head(", ");
 
-                    if (!CALDATO.Xamarin.Protocols.Config.Current.Partition.Id.Equals(partitionId))
+                    if (!CALDATO.Xamarin.Protocols.Services.Config.Current.Partition.Id.Equals(partitionId))
                         throw new System.InvalidOperationException("Different Partition: " + errorMsg);
 
                     throw new System.InvalidOperationException(errorMsg);

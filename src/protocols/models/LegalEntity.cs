@@ -59,7 +59,7 @@ namespace CALDATO.Xamarin.Protocols.Model
                 var legalEntityId = Id;
                 DeviceAppEvidenceSetConfig = await DeviceAppEvidenceSetConfig.LoadAsync(partitionId, deviceAppId, legalEntityId);
                 DeviceAppEvidenceSet = DeviceAppEvidenceSetConfig?.DeviceAppEvidenceSet;
-                Services.Config.OnChange(ConfigChangeType.DeviceAppEvidenceSet);
+                Services.Config.OnChange(Services.ConfigChangeType.DeviceAppEvidenceSet);
             }
             finally
             {

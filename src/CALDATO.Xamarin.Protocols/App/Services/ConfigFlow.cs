@@ -190,7 +190,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 
 			await Task.Run(async () =>
 			{
-				await Config.Current.QueryPartitionsAsync(sender: HomePage);
+				await Config.Current.QueryPartitionsAsync(page: HomePage);
 				await XF.Device.InvokeOnMainThreadAsync(() => HomePage.RefreshBinding());
 			});
 
@@ -219,7 +219,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 				}
                 catch (GraphQLHttpRequestException gqlEx) when (gqlEx.StatusCode == HttpStatusCode.Unauthorized)
 				{
-					Config.AuthTracker = new AuthenticationTracker();
+					Config.AuthTracker = new AuthTracker();
 					Config.AuthTracker.AssureSaved(nameof(ConfigFlow));
 					await WaitIndicator.PopAsync($"{nameof(ConfigFlow)}.{nameof(GetAndVerifyDeviceAndOwnerAsync)}");
 					return ConfigFlowState.Authenticate;
@@ -342,7 +342,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 
 	         await Task.Run(async () =>
 	         {
-		         await Config.Current.Partition.QueryLegalEntitiesAsync(sender: HomePage);
+		         await Config.Current.Partition.QueryLegalEntitiesAsync(page: HomePage);
 		         await XF.Device.InvokeOnMainThreadAsync(() => HomePage.RefreshBinding());
 	         });
 
@@ -377,7 +377,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 	            }
 	            if (string.IsNullOrEmpty(newEntityKey) || newEntityKey == "Cancel") return ConfigFlowState.Canceled;
 	            var legalEntity = Config.Current.Partition.SetMember(newEntityKey);
-	            if (legalEntity.DeviceAppEvidenceSet == null) await legalEntity.LoadDeviceAppEvidenceSetAsync(sender: (IWaitIndicator)HomePage);
+	            if (legalEntity.DeviceAppEvidenceSet == null) await legalEntity.LoadDeviceAppEvidenceSetAsync(waitIndicator: (IWaitIndicator)HomePage);
 	            ConfigSettings.LegalEntityKey = newEntityKey;
             }
 
@@ -780,7 +780,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 						Type = "USER_TERMS_AND_CONDITIONS",
 						DeviceEvidenceId = deviceEvidenceIdBase64,
 						CachedValue = acceptedDocHash,
-						CaptureTime = captureData.CaptureTime
+						CaptureTime = captureData.captureTime
 					};
 					await _UserIdentity.AddEvidenceAsync(userIdentity.Id, evidence);
 

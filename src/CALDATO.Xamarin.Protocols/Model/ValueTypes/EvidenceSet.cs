@@ -425,6 +425,10 @@ namespace CALDATO.Xamarin.Protocols.Model.ValueTypes
         //html to display to user while requesting agree/disagree to the document, applied to ios view, default: "Do you agree?"
         [JsonProperty("iosAcceptanceHtml")]
         public string IOSAcceptanceHtml { get; set; }
+
+        //components of the certainty of the capture, added before it starts
+        [JsonProperty("certaintyComponents")]
+        public List<JObject> CertaintyComponents { get; set; } = new List<JObject>();
     }
 
     public static class Serialize

@@ -11,6 +11,8 @@ using CALDATO.Xamarin.Common.Utils;
 using Xamarin.Forms;
 using CALDATO.Xamarin.Protocols.Model.ValueTypes;
 
+[assembly: Dependency(typeof(CALDATO.Xamarin.Protocols.Services.EvidenceUploaderService))]
+
 namespace CALDATO.Xamarin.Protocols.Services
 {
 	public class EvidenceUploaderService : IEvidenceUploaderService
@@ -167,8 +169,8 @@ namespace CALDATO.Xamarin.Protocols.Services
 				// Can be removed in a later release or be replaced with the Doc Store assembly.
 				string command = "mutation{storeBase64EncodedDocument(originalName:" + JsonConvert.ToString(fileName) + " documentType:\"" + documentType + "\" contentBase64:\"" + photoB64 + "\"){id hash}}";
 				var response = await Config.Current.SendMutationAsync(Config.Current.DocumentStoreUrl, Jwt.Standard, command, (object)null, 100_000);
-				Console.WriteLine($"doc id = {response.Data.storeBase64EncodedDocument.id}");
-				return response.Data.storeBase64EncodedDocument.hash;
+				Console.WriteLine($"doc id = {((dynamic)response.Data).storeBase64EncodedDocument.id}");
+				return ((dynamic)response.Data).storeBase64EncodedDocument.hash;
 			}
 			return fileName;
 

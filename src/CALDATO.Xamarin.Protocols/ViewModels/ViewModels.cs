@@ -1,0 +1,3 @@
+namespace CALDATO.Xamarin.Protocols.ViewModels
+{
+}
