@@ -44,6 +44,7 @@ namespace Example
         {
             var home = Start(Settings.Load(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
             await home.RestoreAsync();
+            home.ShowStatus();
             await Application.RunAsync(home);
         }
 
@@ -57,6 +58,8 @@ namespace Example
             DependencyService.Register<IHapticFeedbackService, HapticFeedback>();
             DependencyService.RegisterSingleton<IGeoLocationService>(new GeoLocation(settings.Latitude, settings.Longitude));
 
+            // the device's documents folder, where the library keeps the evidence
+            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"));
             var instances = settings.Instances.ToDictionary(i => i.Name, i => new ConfigInstance(i.Name, i.WalletId, i.ConfigUrl,
                 i.ClientJwtCreateSigningSecret, i.ClientJwtWebPurchaseCreateSigningSecret, i.ClientJwtWebPurchaseCreateMerchantSecret,
                 i.AppPublicKey, i.AppPrivateKey));
