@@ -26,7 +26,7 @@ namespace CALDATO.Xamarin.Common
             using var rsa = RsaUtil.CreateFromXmlKey(privateKeyXml);
             var key = new RsaSecurityKey(rsa);
             return Write(issuer, claims.Select(c => new Claim(c.Key, Convert.ToString(c.Value))), ttlSeconds,
-                new SigningCredentials(key, SecurityAlgorithms.RsaSha256));
+                new SigningCredentials(key, SecurityAlgorithms.RsaSha256) { CryptoProviderFactory = new CryptoProviderFactory { CacheSignatureProviders = false } }); // the key is disposed after
         }
 
         static string Write(string issuer, IEnumerable<Claim> claims, int ttlSeconds, SigningCredentials credentials)
