@@ -26,15 +26,6 @@ namespace Xamarin.Forms
         static readonly Dictionary<Type, object> Instances = new Dictionary<Type, object>();
         static readonly HashSet<Assembly> Scanned = new HashSet<Assembly>();
 
-        public static void Register<T>() where T : class
-        {
-            lock (Lock)
-            {
-                if (!Implementors.Contains(typeof(T)))
-                    Implementors.Add(typeof(T));
-            }
-        }
-
         public static void Register<T, TImpl>() where T : class where TImpl : class, T
         {
             lock (Lock)
