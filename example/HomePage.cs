@@ -73,7 +73,7 @@ namespace Example
             _status.Text = current == null ? "Not initialized" :
                 $"Environment {current.InstanceName}, registered {current.IsRegistered}, tenant {current.Partition?.Key ?? "-"}, " +
                 $"legal entity {current.Partition?.LegalEntity?.Key ?? "-"}, authenticated {Config.AuthTracker?.IsAuthenticated}, " +
-                $"tunnel {TunnelId ?? "-"}, evidence queue {(Directory.Exists(current.EvidencePath) ? Directory.GetDirectories(current.EvidencePath).Length : 0)}";
+                $"tunnel {TunnelId ?? "-"}, evidence queue {DependencyService.Get<IEvidenceUploaderService>().GetQueueDepth()}";
         }
 
         public Task RestoreAsync() => Config.InitCurrent();
