@@ -44,6 +44,8 @@ namespace Example
 
         public string TunnelId => _tunnelScan?.TunnelId;
 
+        protected override void OnAppearing() => ShowStatus();
+
         void Add(StackLayout layout, string text, Func<Task> job)
         {
             var button = new Button { Text = text };

@@ -187,6 +187,7 @@ namespace Tests
         {
             _screen.Play((Tap, "Tunnel scan"), ("[camera]", "t-1,Localhost"), ("Invalid tunnel scan", "Try Again"), ("[camera]", "t-7,Local"));
             await _screen.WaitFor(Home);
+            await _screen.WaitFor("tunnel t-7");
             Assert.Equal("t-7", _backend.Home.TunnelId);
         }
 

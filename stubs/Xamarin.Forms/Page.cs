@@ -44,6 +44,11 @@ namespace Xamarin.Forms
         {
         }
 
+        /// <summary>Called when the page comes to the top of the screen.</summary>
+        protected virtual void OnAppearing()
+        {
+        }
+
         public IPlatformElementConfiguration<T, Page> On<T>() where T : IConfigPlatform =>
             new PlatformElementConfiguration<T, Page>(this);
 
@@ -131,6 +136,7 @@ namespace Xamarin.Forms
         /// <summary>Called by the navigation when the page has come to the top of the screen.</summary>
         internal void OnTop()
         {
+            OnAppearing();
             var views = Views().ToList();
             foreach (var view in views)
                 view.OnPageOnTop();
