@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
+using CALDATO.Xamarin.Common.Services;
 using CALDATO.Xamarin.Protocols.Services;
 using Example;
 using Microsoft.AspNetCore.Builder;
@@ -149,6 +150,20 @@ namespace Tests
             Assert.Contains("Login Session Id", _screen.Printed);
             Assert.DoesNotContain(_backend.Home.Navigation.NavigationStack.Concat(_backend.Home.Navigation.ModalStack), p => p is not HomePage);
 
+            // before the device has a location fix it logs in without one
+            var located = DependencyService.Get<IGeoLocationService>();
+            DependencyService.RegisterSingleton<IGeoLocationService>(new NoLocationFix());
+            try
+            {
+                _screen.Play((Tap, "Web login scan"), ("[camera]", Qr("/weblogin/qr")));
+                await _screen.WaitFor("Login Session Id");
+                await _screen.WaitFor(Home);
+            }
+            finally
+            {
+                DependencyService.RegisterSingleton(located);
+            }
+
             // the same code again: its nonce is used up
             _screen.Play((Tap, "Web login scan"), ("[camera]", qr), ("Invalid or expired code", "Cancel"));
             await _screen.WaitFor(Home);
@@ -167,6 +182,16 @@ namespace Tests
             var nonce = Newtonsoft.Json.Linq.JObject.Parse(qr)["nonce"].ToString();
             _screen.Play((Tap, "Web purchase scan"), ("[camera]", qr), ("started for " + nonce, "Done"));
             await _screen.WaitFor(Home);
+
+            // a subscription that the backend refuses is answered with its errors alone
+            using (var subscriber = new WebPurchaseSubscriber())
+            {
+                var printed = _screen.Printed.Length;
+                await subscriber.StartSubscriptionAsync("no-such-nonce");
+                for (var i = 0; i < 100 && !_screen.Printed[printed..].Contains("[Info] Invalid (or expired) nonce"); i++)
+                    await Task.Delay(50);
+                Assert.Contains("[Info] Invalid (or expired) nonce", _screen.Printed[printed..]);
+            }
 
             // a legal entity that is not an accounting entity of the partition
             Config.Current.Partition.SetMember("ACME-GUEST");
@@ -221,8 +246,30 @@ namespace Tests
             await _screen.WaitFor(Home);
             Assert.NotEqual(first.CachedDeviceId, Config.Current.CachedDeviceId);
 
+            // this device gives way to the owner: it is deregistered, and registers again
+            var printed = _screen.Printed.Length;
+            _screen.Play((Tap, "Configure"), ("Choose Environment", "Localhost"), ("Multi-Device Choice", "Use Other Device (deregister this device)"),
+                ("un-register this", "Yes"));
+            await _screen.WaitFor(Home);
+            Assert.DoesNotContain("failed", _screen.Printed[printed..]);
+            await Config.Current.QueryOwnerCredentialsAsync(null);
+            Assert.Equal("Unregistered", Config.Current.RegisteredDevice.Status);
+            _screen.Play((Tap, "Configure"), ("Choose Environment", "Localhost"), ("Registration Type?", "2"));
+            Form(Email);
+            _screen.Play("Email Code", () => Server.Store.LastEmailCode(Email));
+            // answering No to the owner's choice leaves the home page free again
+            _screen.Play(("Registration Successful", ""), ("Multi-Device Choice", "Use Local Device (deauthorize other device)"),
+                ("revoke that authorization", "No"));
+            await _screen.WaitFor(Home);
+
+            // the tenant's legal entities fail to load once: the next configure loads them again
+            var acme = _backend.Store.Partitions.Find(p => (string)p["key"] == "ACME");
+            _backend.Store.Partitions.Remove(acme);
             _screen.Play((Tap, "Configure"), ("Choose Environment", "Localhost"), ("Multi-Device Choice", "Use Local Device (deauthorize other device)"),
-                ("revoke that authorization", "Yes"), ("Choose Tenant", "ACME"), ("Choose ACME Entity", "ACME-CUSTOMER"));
+                ("revoke that authorization", "Yes"), ("Choose Tenant", "ACME"), ("Choose ACME Entity", "Cancel"));
+            await _screen.WaitFor(Home);
+            _backend.Store.Partitions.Add(acme);
+            _screen.Play((Tap, "Configure"), ("Choose Environment", "Localhost"), ("Choose ACME Entity", "ACME-CUSTOMER"));
             await _screen.WaitFor(Home);
             Assert.Equal("ACME-CUSTOMER", Config.Current.Partition.LegalEntity.Key);
             Assert.Equal(Config.Current.CachedDeviceId, Config.Current.Owner.DeviceId);
@@ -238,6 +285,13 @@ namespace Tests
             _screen.Play((Tap, "Upload evidence"));
             await _screen.WaitFor("Upload evidence failed");
             Assert.Equal(1, DependencyService.Get<IEvidenceUploaderService>().GetQueueDepth());
+        }
+
+        class NoLocationFix : IGeoLocationService
+        {
+            public bool PermissionGranted => true;
+            public Xamarin.Essentials.Location CurrentLocation => null;
+            public Task VerifyPermissionAsync() => Task.CompletedTask;
         }
 
         void Form(string email, string givenName = "", string familyName = "") =>

@@ -1,9 +1,11 @@
 using System;
 using CALDATO.Xamarin.Common.Services;
 using CALDATO.Xamarin.Common.Utils;
+using CALDATO.Xamarin.Protocols.Model;
 using CALDATO.Xamarin.Protocols.Model.ValueTypes;
 using CALDATO.Xamarin.Protocols.Services;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Tests
@@ -85,6 +87,29 @@ namespace Tests
             Config.SetQRCodeScanner("Some Scanner");
             Assert.Equal("Device Default", Config.QRCodeScanner);
             Assert.Equal(ScannerImpl.ZebraCrossing, Config.Scanner);
+
+            // an app's own default scanner is taken as it is, and the device default stays the platform's
+            var defaultScannerName = typeof(Config).GetProperty(nameof(Config.DefaultScannerName));
+            var appDefault = Config.DefaultScannerName;
+            defaultScannerName.SetValue(null, "Mobile Barcode Scanner");
+            try
+            {
+                Config.SetQRCodeScanner("Mobile Barcode Scanner");
+                Assert.Equal(ScannerImpl.MobileBarcodeScanner, Config.Scanner);
+                Config.SetQRCodeScanner("Device Default");
+                Assert.Equal(ScannerImpl.ZebraCrossing, Config.Scanner);
+            }
+            finally
+            {
+                defaultScannerName.SetValue(null, appDefault);
+            }
+        }
+
+        [Fact]
+        public void AccountingEntityReadsItsConsolidatedIds()
+        {
+            var entity = new _AccountingEntity(JObject.Parse(@"{""consolidatedIds"":[""ae2"",""ae3""]}"));
+            Assert.Equal(new[] { "ae2", "ae3" }, entity.ConsolidatedIdsIds);
         }
 
         [Fact]

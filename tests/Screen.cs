@@ -15,6 +15,7 @@ namespace Tests
     public class Screen : TextReader
     {
         readonly StringWriter _out = new StringWriter();
+        readonly TextWriter _synchronizedOut;
         readonly BlockingCollection<(string Expect, Func<string> Answer)> _script = new();
         int _read, _pending;
 
@@ -22,7 +23,7 @@ namespace Tests
 
         public Screen()
         {
-            Console.SetOut(TextWriter.Synchronized(_out));
+            Console.SetOut(_synchronizedOut = TextWriter.Synchronized(_out));
             Console.SetIn(this);
         }
 
@@ -30,7 +31,7 @@ namespace Tests
         {
             get
             {
-                lock (_out)
+                lock (_synchronizedOut) // the lock that the synchronized writer takes
                     return _out.ToString();
             }
         }

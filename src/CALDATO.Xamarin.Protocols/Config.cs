@@ -102,7 +102,7 @@ namespace CALDATO.Xamarin.Protocols.Services
 
       var name = QRCodeScanner;
 
-      if (name.Equals(DefaultScannerName, StringComparison.OrdinalIgnoreCase))
+      if (name.Equals("Device Default", StringComparison.OrdinalIgnoreCase))
         name = Device.RuntimePlatform.Equals("iOS", StringComparison.OrdinalIgnoreCase) ? "iOS Fenmetro Native" : "Zebra Crossing";
 
       switch (name)

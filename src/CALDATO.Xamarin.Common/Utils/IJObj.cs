@@ -34,11 +34,11 @@ namespace CALDATO.Xamarin.Common.Utils
             return new Lazy<List<T>>(() => PropertyAsList<T>(token));
         }
 
-        /// <summary>The ids of the items of a JSON array.</summary>
+        /// <summary>The strings of a JSON array.</summary>
         public static Lazy<List<string>> LazyPropertyStringList(this JToken token)
         {
             return new Lazy<List<string>>(() =>
-                IsMissing(token) ? new List<string>() : token.Children().Select(item => item["id"]?.Value<string>()).ToList());
+                IsMissing(token) ? new List<string>() : token.Children().Select(item => item.Value<string>()).ToList());
         }
 
         static bool IsMissing(JToken token) => token == null || token.Type == JTokenType.Null;

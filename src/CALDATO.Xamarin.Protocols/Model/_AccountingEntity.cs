@@ -28,7 +28,7 @@ namespace CALDATO.Xamarin.Protocols.Model
         public string ChartId => JObj["chartId"]?.Value<string>();
         public string ParentId => JObj["parentId"]?.Value<string>();
         public _AccountingEntity Parent => this.Obj<_AccountingEntity>("parent");
-        Lazy<List<string>> consolidatedIds => JObj["consolidated"].LazyPropertyStringList();
+        Lazy<List<string>> consolidatedIds => JObj["consolidatedIds"].LazyPropertyStringList();
         public List<string> ConsolidatedIdsIds => consolidatedIds.Value;
         Lazy<List<_AccountingEntity>> consolidated => JObj["consolidated"].LazyPropertyList<_AccountingEntity>();
         public List<_AccountingEntity> Consolidated => consolidated.Value;

@@ -559,7 +559,7 @@ namespace CALDATO.Xamarin.Protocols.Services
                 Console.WriteLine("Partitions retrieved for " + InstanceName);
             }
 
-            return items;
+            return response.HasErrors() ? null : items;
         }
         #endregion
 
@@ -614,7 +614,7 @@ namespace CALDATO.Xamarin.Protocols.Services
         public PartitionInfo SetPartition(string partitionKey)
         {
             // find the partition key in the partitions
-            PartitionInfo partition = Partitions.Find(p => p.Key.Equals(partitionKey, StringComparison.OrdinalIgnoreCase));
+            PartitionInfo partition = Partitions?.Find(p => p.Key.Equals(partitionKey, StringComparison.OrdinalIgnoreCase));
             if (partition == null)
             {
                 ClearPartition();

@@ -158,8 +158,8 @@ namespace CALDATO.Xamarin.Protocols.Services {
             string mutation;
             object variables;
 
-            if (Config.Current.GraphQLApiVersion >= 1.1m) {
-                var location = global::Xamarin.Forms.DependencyService.Get<CALDATO.Xamarin.Common.Services.IGeoLocationService>().CurrentLocation;
+            var location = global::Xamarin.Forms.DependencyService.Get<CALDATO.Xamarin.Common.Services.IGeoLocationService>().CurrentLocation;
+            if (Config.Current.GraphQLApiVersion >= 1.1m && location != null) {
                 mutation = "mutation webLogin($nonce: String! $legalEntityId: String! $deviceId: String! $latitude:Decimal! $longitude:Decimal!) {" +
                             @"loginUser(
                                     nonce:$nonce

@@ -78,6 +78,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 
                 } catch (System.InvalidOperationException ioe) when (ioe.Message.Contains("GraphQL error on LoginUser")) {
 
+                    Subscriber?.Dispose();
                     _ = await ReportScanErrorAndHandleResponse($"Scan Error",
                         "Invalid or expired code.  If you believe this may be in error, refresh the web purchase login page " +
                         "before retrying.  Do you want to try again?", $"Try Again", $"Cancel"
@@ -94,6 +95,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
                     when (e.Message.StartsWith("The HTTP request failed with status code NotFound", System.StringComparison.OrdinalIgnoreCase)
                 ) {
 
+                    Subscriber?.Dispose();
                     _ = await ReportScanErrorAndCancelScanAsync(
                         $"Scan Error",
                         $"The service you attempted to log in to is not currently reachable.  " +
@@ -106,6 +108,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 
                 } catch (System.Exception ex) {
 
+                    Subscriber?.Dispose();
                     _logging.LogException(ex, true, $"{GetType().Name}.HandleScanResultAsync {ex.Message}",
 
                         ex.ExDict(Config.Current.SessionManagementUrl, "See LoginUserAsync Method")

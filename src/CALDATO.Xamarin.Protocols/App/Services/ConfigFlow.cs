@@ -257,7 +257,11 @@ namespace CALDATO.Xamarin.Protocols.Services {
 						ownerChoice
 					});
 
-				if (string.IsNullOrEmpty(action)) return ConfigFlowState.Canceled;
+				if (string.IsNullOrEmpty(action))
+				{
+					await WaitIndicator.PopAsync($"{nameof(ConfigFlow)}.{nameof(GetAndVerifyDeviceAndOwnerAsync)}");
+					return ConfigFlowState.Canceled;
+				}
 
 				if (action == ownerChoice)
 				{
@@ -267,17 +271,20 @@ namespace CALDATO.Xamarin.Protocols.Services {
 						"Yes");
 					if (continueWithReset != "Yes")
 					{
+						await WaitIndicator.PopAsync($"{nameof(ConfigFlow)}.{nameof(GetAndVerifyDeviceAndOwnerAsync)}");
 						return ConfigFlowState.Unregistered;
 					}
 
 					try // need to unregister this device
 					{
 						await Config.Current.OwnerUnregisterDeviceAsync(Config.Current.DeviceId, Config.Current.DeviceId);
-						break;
+						await WaitIndicator.PopAsync($"{nameof(ConfigFlow)}.{nameof(GetAndVerifyDeviceAndOwnerAsync)}");
+						return ConfigFlowState.Unregistered;
 					}
 					catch (Exception ex)
 					{
 						await HomePage.DisplayActionSheetOnMainThreadAsync("Error", ex.Message, "Ok");
+						await WaitIndicator.PopAsync($"{nameof(ConfigFlow)}.{nameof(GetAndVerifyDeviceAndOwnerAsync)}");
 						return ConfigFlowState.Unregistered;
 					}
 				}
@@ -289,6 +296,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 						"Yes");
 					if (continueWithReset != "Yes")
 					{
+						await WaitIndicator.PopAsync($"{nameof(ConfigFlow)}.{nameof(GetAndVerifyDeviceAndOwnerAsync)}");
 						return ConfigFlowState.Unregistered;
 					}
 
@@ -300,6 +308,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 					catch (Exception ex)
 					{
 						await HomePage.DisplayActionSheetOnMainThreadAsync("Error", ex.Message, "Ok");
+						await WaitIndicator.PopAsync($"{nameof(ConfigFlow)}.{nameof(GetAndVerifyDeviceAndOwnerAsync)}");
 						return ConfigFlowState.Unregistered;
 					}
 

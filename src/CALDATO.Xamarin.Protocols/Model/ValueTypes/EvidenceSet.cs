@@ -35,13 +35,16 @@ namespace CALDATO.Xamarin.Protocols.Model.ValueTypes
             var vars = new {id = evidenceSetId, asOf = queryTime};
 
             var response = await Config.Current.SendQueryAsync<ResponseModel<dynamic>>(Config.Current.EvidenceUrl, Jwt.Standard, 
-                "query GetEvidenceSet($id:String! $asOf:Date){model:evidenceSet(id:$id asOf:$asOf){id(scope:LOCAL) name description properties{label required evidenceProperty{__typename id(scope:LOCAL) key label propertyType required ... on EvidencePropertyText{placeholder multiline} ... on EvidencePropertyPhoto{resolution compression} ... on EvidencePropertyBarCode{formats reader topText bottomText height width} ... on EvidencePropertySignature{imageFormat crop strokeWidth padding nameRequirement placeholder} ... on EvidencePropertyHtmlStaticDocSignature{docHash androidBodyStyle iosBodyStyle wetSignature nameRequirement minimumNameLength androidAcceptanceHtml androidInitialScale iosAcceptanceHtml} ... on EvidencePropertyPickList{headerText values multiSelect} }}}}", 
+                "query GetEvidenceSet($id:String! $asOf:Date){model:evidenceSet(id:$id asOf:$asOf){id(scope:LOCAL) name description properties{label labelVisible required evidenceProperty{__typename id(scope:LOCAL) key label propertyType required ... on EvidencePropertyText{placeholder multiline} ... on EvidencePropertyPhoto{resolution compression} ... on EvidencePropertyBarCode{formats reader topText bottomText height width} ... on EvidencePropertySignature{imageFormat crop strokeWidth padding nameRequirement placeholder} ... on EvidencePropertyHtmlStaticDocSignature{docHash androidBodyStyle iosBodyStyle wetSignature nameRequirement minimumNameLength androidAcceptanceHtml androidInitialScale iosAcceptanceHtml} ... on EvidencePropertyPickList{headerText values multiSelect} }}}}", 
                 vars);
 
             if (response.HasErrors())
             {
                 throw new InvalidOperationException(GraphQLUtil.FirstErrorMessage(response));
             }
+
+            if (response.Data?.Model == null)
+                throw new InvalidOperationException($"No evidence set {evidenceSetId} as of {queryTime}");
 
             string json = response.Data.Model.ToString();
             return EvidenceSet.FromJson(json);

@@ -32,6 +32,7 @@ namespace CALDATO.Xamarin.Protocols.Services
         public void ClearUrls()
         {
             EventStoreUrl = null;
+            UserProfileUrl = null;
             DeviceManagerUrl = null;
             OrganizationUrl = null;
             EvidenceUrl = null;
@@ -220,6 +221,7 @@ namespace CALDATO.Xamarin.Protocols.Services
             await DeviceId.SetValueAsync(deviceId);
             RegisteredDevice = null;
             UserIdentity = null;
+            ExpirationTimeDeviceToken = DateTime.MinValue; // the device token names the device id
             await SigningKey.SetValueAsync(privateSigningKey);
 
             Config.OnChange?.Invoke(ConfigChangeType.DeviceRegistration);
@@ -233,6 +235,7 @@ namespace CALDATO.Xamarin.Protocols.Services
                 await DeviceId.SetValueAsync(deviceId);
                 RegisteredDevice = null;
                 UserIdentity = null;
+                ExpirationTimeDeviceToken = DateTime.MinValue;
                 await SigningKey.SetValueAsync(pendingPrivateSigningKey);
                 ClearPendingSigningKeys();
 

@@ -97,7 +97,7 @@ namespace CALDATO.Xamarin.Protocols.Services
 								
 								await UpdatePropertiesFileAsync(propFilePath, deviceEvidenceContent);
 
-								File.Delete(fileName);
+								File.Delete(Path.Combine(dir, fileName));
 							}
 						break;
 
@@ -116,7 +116,7 @@ namespace CALDATO.Xamarin.Protocols.Services
 
 								await UpdatePropertiesFileAsync(propFilePath, deviceEvidenceContent);
 
-								File.Delete(fileName);
+								File.Delete(Path.Combine(dir, fileName));
 							}
 						break;
 					}

@@ -33,7 +33,7 @@ namespace CALDATO.Xamarin.Protocols.Services
 
 			try
 			{
-				LegalEntities = LegalEntities ?? await GetLegalEntitiesAsync(waitIndicator);
+				LegalEntities = LegalEntities?.Count > 0 ? LegalEntities : await GetLegalEntitiesAsync(waitIndicator);
 
 				var legalEntity = SetMember(ConfigSettings.LegalEntityKey);
 				if (legalEntity != null && legalEntity.DeviceAppEvidenceSet == null)

@@ -62,7 +62,16 @@ namespace CALDATO.Xamarin.Protocols.Services
             }, jsonSerializer);
             _subscriptionClient.HttpClient.Timeout = new TimeSpan(0, 2, 0);
 
-            string jwt = await Config.Current.GetWebPurchaseClientTokenAsync();
+            string jwt;
+            try
+            {
+                jwt = await Config.Current.GetWebPurchaseClientTokenAsync();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
             var vars = new t<string, string>(jwt, loginNonce);
 
             var sub =
@@ -89,8 +98,8 @@ namespace CALDATO.Xamarin.Protocols.Services
 
         void OnSubscriptionMessage(GraphQLResponse<SessionEventResult> response)
         {
-            var sessionEvent = response.Data.SessionEvent;
-            _logging.LogEvent(AppLogLevel.Info, sessionEvent.Nonce);
+            var sessionEvent = response.Data?.SessionEvent;
+            _logging.LogEvent(AppLogLevel.Info, sessionEvent?.Nonce ?? response.FirstErrorMessage());
         }
 
         public virtual void Dispose()
