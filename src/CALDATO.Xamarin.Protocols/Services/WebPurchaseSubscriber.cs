@@ -9,7 +9,6 @@ using Newtonsoft.Json.Serialization;
 using CALDATO.Protocols.GraphQL.Client.Types.WebPurchase;
 using CALDATO.Xamarin.Common.Services;
 using CALDATO.Xamarin.Common.Utils;
-using CALDATO.Xamarin.Protocols.Gen;
 
 using System;
 using System.Reactive;
@@ -72,7 +71,7 @@ namespace CALDATO.Xamarin.Protocols.Services
                 Dispose();
                 throw;
             }
-            var vars = new t<string, string>(jwt, loginNonce);
+            var vars = new { jwt, loginNonce };
 
             var sub =
         "subscription Sub($jwt:String! $loginNonce:String!) \n{sessionEvent: sessionEventsByIdAndStates(jwt:$jwt nonce:$loginNonce) {nonce sessionId merchantAccountingEntityId buyerAccountingEntity{id(scope:LOCAL) key name} \nactiveOrder{id(scope:LOCAL) state orderNumber amount currency buyerNetworkFee merchant{id(scope:LOCAL) key name} buyer {id(scope:LOCAL) key name legalEntity{address{city}}} items{sku desc amt cur qty}}\nexpirationTimeUtc sentAtUtc}}";
