@@ -16,7 +16,7 @@ namespace CALDATO.Xamarin.Protocols.Services
 		public string TunnelId { get; private set; }
 
 		// ScannerImpl pragmatic default ... outside of testing automatically choose the right scanner for the platform
-		public TunnelScanService(Page page, ConfigInstance configInstance) : this(global::Xamarin.Essentials.DeviceInfo.Platform == global::Xamarin.Essentials.DevicePlatform.iOS ? ScannerImpl.AVCapture : ScannerImpl.Scanner, page, configInstance)
+		public TunnelScanService(Page page, ConfigInstance configInstance) : this(global::Xamarin.Essentials.DeviceInfo.Platform == global::Xamarin.Essentials.DevicePlatform.iOS ? ScannerImpl.iOSFenmetroNative : ScannerImpl.ZebraCrossing, page, configInstance)
 		{
 		}
 

@@ -12,8 +12,8 @@ namespace CALDATO.Xamarin.Protocols.Services {
         public WebLoginService(global::Xamarin.Forms.Page page, System.Type loginResultPageType = null)
             : this(
                 global::Xamarin.Essentials.DeviceInfo.Platform == global::Xamarin.Essentials.DevicePlatform.iOS ?
-                    CALDATO.Xamarin.Common.Services.ScannerImpl.XamForms :
-                    CALDATO.Xamarin.Common.Services.ScannerImpl.ZXingForms,
+                    CALDATO.Xamarin.Common.Services.ScannerImpl.iOSFenmetroNative :
+                    CALDATO.Xamarin.Common.Services.ScannerImpl.ZebraCrossing,
                 page, loginResultPageType) { }
 
         public WebLoginService(

@@ -13,8 +13,8 @@ namespace CALDATO.Xamarin.Protocols.Services {
         public WebPurchaseLoginService(global::Xamarin.Forms.Page page, System.Func<IProvideWebPurchaseSubscriber> webPurchasePage)
             : this(
                 global::Xamarin.Essentials.DeviceInfo.Platform == global::Xamarin.Essentials.DevicePlatform.iOS ?
-                    CALDATO.Xamarin.Common.Services.ScannerImpl.XamForms :
-                    CALDATO.Xamarin.Common.Services.ScannerImpl.ZXingForms,
+                    CALDATO.Xamarin.Common.Services.ScannerImpl.iOSFenmetroNative :
+                    CALDATO.Xamarin.Common.Services.ScannerImpl.ZebraCrossing,
                 page, webPurchasePage) { }
 
         public WebPurchaseLoginService(

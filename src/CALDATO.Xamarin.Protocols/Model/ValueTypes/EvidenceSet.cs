@@ -319,8 +319,8 @@ namespace CALDATO.Xamarin.Protocols.Model.ValueTypes
         {
             return Reader switch
             {
-                "NATIVE" => ScannerImpl.nativeScanner,
-                "Z_XING" => ScannerImpl.zXingScanner,
+                "NATIVE" => ScannerImpl.iOSFenmetroNative,
+                "Z_XING" => ScannerImpl.ZebraCrossing,
                 "DEFAULT" => configuredScanner,
                 _ => configuredScanner,
             };
