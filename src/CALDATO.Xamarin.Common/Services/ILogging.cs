@@ -11,8 +11,7 @@ namespace CALDATO.Xamarin.Common.Services
         Warning,
         Error,
         Critical,
-        Fatal,
-        _Error = Error
+        Fatal
     }
 
     /// <summary>

@@ -144,7 +144,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
                 }
 
             } else {
-                _logging.LogEvent(CALDATO.Xamarin.Common.Services.AppLogLevel._Error,
+                _logging.LogEvent(CALDATO.Xamarin.Common.Services.AppLogLevel.Error,
                     $"{GetType().Name}.HandleScanResultAsync QR-code was null ... should be impossible"
                 );
                 await CancelScanAsync();
@@ -207,7 +207,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 
             }
             else {
-                _logging.LogEvent(CALDATO.Xamarin.Common.Services.AppLogLevel._Error, $"GraphQL error on LoginUser call.",
+                _logging.LogEvent(CALDATO.Xamarin.Common.Services.AppLogLevel.Error, $"GraphQL error on LoginUser call.",
                     response.ErrorDict(Config.Current.SessionManagementUrl, mutation)
                 );
                 throw new System.InvalidOperationException("GraphQL error on LoginUser call.");

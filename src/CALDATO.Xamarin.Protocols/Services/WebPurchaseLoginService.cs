@@ -120,7 +120,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
                 }
 
             } else {
-                _logging.LogEvent(CALDATO.Xamarin.Common.Services.AppLogLevel._Error,
+                _logging.LogEvent(CALDATO.Xamarin.Common.Services.AppLogLevel.Error,
                     $"{GetType().Name}.HandleScanResultAsync QR-code was null ... should be impossible"
                 );
                 await CancelScanAsync();
@@ -162,7 +162,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
                     throw new System.InvalidOperationException(errorMsg);
 
                 } else {
-                    _logging.LogEvent(CALDATO.Xamarin.Common.Services.AppLogLevel._Error,
+                    _logging.LogEvent(CALDATO.Xamarin.Common.Services.AppLogLevel.Error,
                         $"GraphQL error on LoginUser call.", response.ErrorDict(Config.Current.WebPurchaseUrl, mutation));
                     throw new System.InvalidOperationException("GraphQL error on LoginUser call.");
                 }
