@@ -714,8 +714,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 			var userSpecificEvidenceSet = userDeviceAppEvidenceSetConfig.DeviceAppEvidenceSet;
 			if (userSpecificEvidenceSet == null || !userSpecificEvidenceSet.HasEvidenceSets)
             {
-				var successStateEmptyHash = AcceptDocHash("n/a", DateTime.UtcNow, successState);
-				return successStateEmptyHash;
+				return AcceptDocHash("n/a", DateTime.UtcNow, successState);
 			}
 			var evidenceSetConfig = userSpecificEvidenceSet.EvidenceSets.Find(e =>
 				"User Specific Evidence".Equals(e.EvidenceSet.Name, StringComparison.OrdinalIgnoreCase));
@@ -748,8 +747,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 				acceptedDocHash = GetCachedTermsOfUseDocHash(cachedEvidence.CachedValue); // this is from the previous capture of user_terms_and_conditions
 				if (docHash.Equals(acceptedDocHash, StringComparison.Ordinal))
 				{
-					var successStateAcceptedHash = AcceptDocHash(acceptedDocHash, cachedEvidence.CaptureTime, successState);
-					return successStateAcceptedHash;
+					return AcceptDocHash(acceptedDocHash, cachedEvidence.CaptureTime, successState);
 				}
 			}
 
@@ -793,8 +791,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 					};
 					await _UserIdentity.AddEvidenceAsync(userIdentity.Id, evidence);
 
-					var successStateCaptured = AcceptDocHash(acceptedDocHash, evidence.CaptureTime, successState);
-					return successStateCaptured;
+					return AcceptDocHash(acceptedDocHash, evidence.CaptureTime, successState);
 				}
 			}
 
@@ -806,8 +803,7 @@ namespace CALDATO.Xamarin.Protocols.Services {
 			if (json.StartsWith('{'))
 			{
 				var jo = (JObject) JsonConvert.DeserializeObject(json);
-				var terms = jo["DocHash"].Value<string>();
-				return terms;
+				return jo["DocHash"].Value<string>();
 			}
 			else return json;
 		}

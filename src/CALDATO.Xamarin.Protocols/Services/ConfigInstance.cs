@@ -319,7 +319,7 @@ namespace CALDATO.Xamarin.Protocols.Services
         }
 
 
-        #region Device Registrati0on
+        #region Device Registration
 
 
         /// <summary>
@@ -328,13 +328,13 @@ namespace CALDATO.Xamarin.Protocols.Services
         /// <returns></returns>
         private async Task UpdateDeviceInfoAsync()
         {
-            AppInfo AppInfoThis = AppInfo.This;
+            var appInfo = AppInfo.This;
             var deviceInfo = await DeviceInfo.GetDeviceInfoAsync();
 
 
             var signInfo = new JObject()
             {
-                ["appInfo"] = JToken.FromObject(AppInfoThis),
+                ["appInfo"] = JToken.FromObject(appInfo),
                 ["deviceInfo"] = JToken.FromObject(deviceInfo),
             };
 
@@ -353,7 +353,7 @@ namespace CALDATO.Xamarin.Protocols.Services
 
                         var vars = new
                         {
-                            appInfo = AppInfoThis,
+                            appInfo,
                             deviceInfo,
                             deviceId = CachedDeviceId,
                             signature
@@ -384,12 +384,12 @@ namespace CALDATO.Xamarin.Protocols.Services
         /// <returns></returns>
         private async Task EnsureUnregisteredAsync(string reason)
         {
-            AppInfo AppInfoThis = AppInfo.This;
+            var appInfo = AppInfo.This;
             var deviceInfo = await DeviceInfo.GetDeviceInfoAsync();
 
             var signInfo = new JObject()
             {
-                ["appInfo"] = JToken.FromObject(AppInfoThis),
+                ["appInfo"] = JToken.FromObject(appInfo),
                 ["deviceInfo"] = JToken.FromObject(deviceInfo),
             };
 
@@ -408,7 +408,7 @@ namespace CALDATO.Xamarin.Protocols.Services
 
                         var vars = new
                         {
-                            appInfo = AppInfoThis,
+                            appInfo,
                             deviceInfo,
                             signature,
                             reason
@@ -485,11 +485,10 @@ namespace CALDATO.Xamarin.Protocols.Services
         {
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(xmlKey);
-            var xmlNode = xmlDoc.SelectSingleNode("RSAKeyValue") as XmlNode;
-            var modulusNode = xmlNode.SelectSingleNode("Modulus") as XmlNode;
+            var xmlNode = xmlDoc.SelectSingleNode("RSAKeyValue");
+            var modulusNode = xmlNode.SelectSingleNode("Modulus");
             var modulusText = modulusNode.InnerText;
-            var moduluHash = RsaUtil.HashSha256(modulusText);
-            return moduluHash.ToHexString();
+            return RsaUtil.HashSha256(modulusText).ToHexString();
         }
 
 
@@ -551,9 +550,7 @@ namespace CALDATO.Xamarin.Protocols.Services
 
                 foreach (var item in list)
                 {
-                    var pi = new PartitionInfo(this, item);
-
-                    items.Add(pi);
+                    items.Add(new PartitionInfo(this, item));
                 }
                 items.Sort((a, b) => a.Key.CompareTo(b.Key));
                 Console.WriteLine("Partitions retrieved for " + InstanceName);

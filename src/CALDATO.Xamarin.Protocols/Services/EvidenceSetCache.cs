@@ -25,8 +25,7 @@ namespace CALDATO.Xamarin.Protocols.Services
 
         public void Add(EvidenceSet evidenceSet, DateTime queryTime)
         {
-            var esAsOf = new EvidenceSetAsOf(evidenceSet, queryTime);
-            _evidenceSetAsOf.Add(esAsOf);
+            _evidenceSetAsOf.Add(new EvidenceSetAsOf(evidenceSet, queryTime));
         }
 
         public void Add(DeviceAppEvidenceSetConfig deviceAppEvidenceSetConfig)

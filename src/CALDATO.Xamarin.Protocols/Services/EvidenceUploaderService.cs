@@ -168,7 +168,7 @@ namespace CALDATO.Xamarin.Protocols.Services
 				// by modifying the Doc Store mutation's non-null doc type to Null = Signature.
 				// Can be removed in a later release or be replaced with the Doc Store assembly.
 				string command = "mutation{storeBase64EncodedDocument(originalName:" + JsonConvert.ToString(fileName) + " documentType:\"" + documentType + "\" contentBase64:\"" + photoB64 + "\"){id hash}}";
-				var response = await Config.Current.SendMutationAsync(Config.Current.DocumentStoreUrl, Jwt.Standard, command, (object)null, 100_000);
+				var response = await Config.Current.SendMutationAsync(Config.Current.DocumentStoreUrl, Jwt.Standard, command, null, 100_000);
 				Console.WriteLine($"doc id = {((dynamic)response.Data).storeBase64EncodedDocument.id}");
 				return ((dynamic)response.Data).storeBase64EncodedDocument.hash;
 			}
