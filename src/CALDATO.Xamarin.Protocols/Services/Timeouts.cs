@@ -7,11 +7,11 @@ namespace CALDATO.Xamarin.Protocols.Services
 	/// </summary>
 	public static class Timeouts
 	{
-		public static int GetStandardTokenTimeout => IsDebugging ? IsDebuggingVeryLongTimeout:2_000;
-		public static int GetTunnelUrlTimeout => IsDebugging ? IsDebuggingVeryLongTimeout : 2_000;
-		public static int QueryInstanceUrlsTimeout => IsDebugging ? IsDebuggingVeryLongTimeout : 5_000;
+		public static int GetStandardTokenTimeout => IsDebugging ? VeryLongDebuggingTimeout:2_000;
+		public static int GetTunnelUrlTimeout => IsDebugging ? VeryLongDebuggingTimeout : 2_000;
+		public static int QueryInstanceUrlsTimeout => IsDebugging ? VeryLongDebuggingTimeout : 5_000;
 
-		static int IsDebuggingVeryLongTimeout = 3600000;
+		static int VeryLongDebuggingTimeout = 3600000;
 
 		/// <summary>
 		/// So it can be turned off for testing. Otherwise test cases could fail because the debugger is attached.
